@@ -307,6 +307,7 @@ namespace ZoVLauncher
 
                 if (!string.Equals(computedHash, expectedSha256.Trim().ToLowerInvariant(), StringComparison.Ordinal))
                 {
+                    File.Delete(partPath);
                     throw new InvalidOperationException("Контрольная сумма SHA-256 не совпала! Файл повреждён.");
                 }
             }

@@ -1,5 +1,5 @@
 // Stand-in for the game's server and licence server (https://game-server.example), which cannot be had here.
-// Serves a folder: GET /api/game/manifest answers its manifest.json, any other GET the file at that path (with Range).
+// Serves a folder: GET /api/game/manifest answers its manifest.json, any other GET the file at that path (with Range; past the end, 416).
 // As a licence server's stand-in it always refuses: POST /api/game/activate and /api/game/verify answer 403.
 using System;
 using System.Collections.Generic;
@@ -89,8 +89,14 @@ namespace ZoVLauncher
                     long from = 0;
                     string range = ctx.Request.Headers["Range"];
                     if (range != null && range.StartsWith("bytes=") && range.EndsWith("-")
-                        && long.TryParse(range.Substring(6, range.Length - 7), out from) && from < fs.Length)
+                        && long.TryParse(range.Substring(6, range.Length - 7), out from))
                     {
+                        if (from >= fs.Length)
+                        {
+                            res.StatusCode = 416;
+                            res.AddHeader("Content-Range", "bytes */" + fs.Length);
+                            return;
+                        }
                         res.StatusCode = 206;
                         res.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", from, fs.Length - 1, fs.Length));
                         fs.Seek(from, SeekOrigin.Begin);

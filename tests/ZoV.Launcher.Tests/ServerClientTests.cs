@@ -151,6 +151,11 @@ namespace ZoVLauncher.Tests
             string broken = Path.Combine(_root, "broken.zip");
             await Assert.ThrowsAsync<InvalidOperationException>(() => client.DownloadFileWithResumeAsync(url, broken, sha, null, CancellationToken.None));
             Assert.False(File.Exists(broken));
+
+            // After a failed check the next try starts over and gets the build.
+            File.WriteAllBytes(served, build);
+            await client.DownloadFileWithResumeAsync(url, broken, sha, null, CancellationToken.None);
+            Assert.Equal(build, File.ReadAllBytes(broken));
         }
     }
 }
