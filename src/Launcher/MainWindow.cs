@@ -168,7 +168,7 @@ namespace ZoVLauncher
             mainGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // Center content
             mainGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(86) }); // Bottom bar
 
-            // --- 1. TOP BAR (Custom title bar) ---
+            // --- TOP BAR (Custom title bar) ---
             var topBar = new Border
             {
                 Background = BrushHex("#0B1117"),
@@ -237,7 +237,7 @@ namespace ZoVLauncher
             Grid.SetRow(topBar, 0);
             mainGrid.Children.Add(topBar);
 
-            // --- 2. MAIN GRID (COLUMNS) ---
+            // --- MAIN GRID (COLUMNS) ---
             var grid = new Grid
             {
                 Margin = new Thickness(18, 16, 18, 12)
@@ -246,7 +246,7 @@ namespace ZoVLauncher
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) }); // Gap
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.92, GridUnitType.Star) }); // News
 
-            // 2A: Left Side (License & Build settings)
+            // Left Side (License & Build settings)
             var leftStack = new StackPanel();
 
             // License Card
@@ -428,7 +428,7 @@ namespace ZoVLauncher
             Grid.SetColumn(leftStack, 0);
             grid.Children.Add(leftStack);
 
-            // 2B: Right Side (News / Devlog Panel)
+            // Right Side (News / Devlog Panel)
             var newsCard = new Border
             {
                 Background = BrushHex("#0D141C"),
@@ -469,7 +469,7 @@ namespace ZoVLauncher
             Grid.SetRow(grid, 1);
             mainGrid.Children.Add(grid);
 
-            // --- 3. BOTTOM BAR (Action and Progress) ---
+            // --- BOTTOM BAR (Action and Progress) ---
             var botBar = new Border
             {
                 Background = BrushHex("#0B1117"),
